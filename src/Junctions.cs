@@ -186,6 +186,7 @@ namespace DIHelper
 			RegistryKey key = Registry.LocalMachine.OpenSubKey(strSubKey);
 			if(key != null)
 			{
+				ret = true;
                 foreach (string keyInKey in key.GetSubKeyNames())
                 {
                     int k = 0;
@@ -239,7 +240,7 @@ namespace DIHelper
 			{
 				ret = false;
 			}
-			// Always returns false, even when junctions were loaded.
+			// True when the Junctions key was read, even if it held no junctions.
 			return ret;
 
 		}
