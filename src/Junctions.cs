@@ -31,11 +31,15 @@ namespace DIHelper
 		}
 
 		/// <summary>
-		/// The caller supplies the key, and maxCount is not raised, so a later automatic key can
-		/// land on this one and overwrite its registry values.
+		/// The caller supplies the key; maxCount is raised to it, so a later automatic key does not
+		/// land on this one.
 		/// </summary>
 		public bool AddJunction(int k, string s, string t)
 		{
+			if (k > maxCount)
+			{
+				maxCount = k;
+			}
 			Junction newJunction = new Junction(k,s,t);	
 			junctions.Add(newJunction);
 			AddJunctionToRegistry(newJunction);

@@ -268,9 +268,9 @@ namespace DIHelper
 			{
 				try
 				{
-					// A missing or non-string value gives null here, and a missing key leaves the
-					// empty string.
-					sOutput = reg1.GetValue(KeyName) as string;
+					// A value that is not set throws here and lands in the catch, and a missing key
+					// leaves the empty string.
+					sOutput = reg1.GetValue(KeyName).ToString();
 					if (!string.IsNullOrEmpty(sOutput))
 					{
 						// Check if it contains any environment variables

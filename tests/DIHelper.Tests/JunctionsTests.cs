@@ -53,5 +53,31 @@ namespace DIHelper.Tests
                 Registry.LocalMachine.DeleteSubKeyTree(JunctionsKey, false);
             }
         }
+
+        [Fact]
+        public void NextAutomaticKeyFollowsAnExplicitKey()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(JunctionsKey, false);
+            try
+            {
+                Junctions junctions = new Junctions();
+                junctions.AddJunction(5, @"C:\Explicit", @"E:\Explicit");
+                junctions.AddJunction(@"C:\Users\bob\Music", @"D:\Moved\Music");
+
+                Junctions loaded = new Junctions();
+                Assert.True(loaded.LoadJunctionsFromRegistry());
+                Assert.Equal(2, loaded.GetJunctions().Count);
+                foreach (Junction j in loaded.GetJunctions())
+                {
+                    Assert.Equal(j.Key == 5 ? @"C:\Explicit" : @"C:\Users\bob\Music", j.Source);
+                    Assert.Equal(j.Key == 5 ? @"E:\Explicit" : @"D:\Moved\Music", j.Target);
+                    Assert.Contains(j.Key, new[] { 5, 6 });
+                }
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(JunctionsKey, false);
+            }
+        }
     }
 }

@@ -27,6 +27,8 @@ namespace DIHelper.Tests
                     Environment.SetEnvironmentVariable("DIHELPER_TESTS_DRIVE", "E:");
                     Utility.SetFolderLocationInRegistry(ValueName, @"%DIHELPER_TESTS_DRIVE%\Data");
                     Assert.Equal(@"E:\Data", Utility.GetFolderLocationFromRegistry(ValueName));
+
+                    Assert.Equal("", Utility.GetFolderLocationFromRegistry("DIHelperTestsNotSet"));
                 }
                 finally
                 {
