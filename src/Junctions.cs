@@ -110,12 +110,16 @@ namespace DIHelper
 				strSubKey = "Software\\Obvilix\\Data Igloo\\Junctions";
 			}
 			
-			// OpenSubKey returns null when the subkey is absent, and key is then dereferenced
-			// below.
+			// OpenSubKey returns null when the subkey is absent; there is then nothing to delete and
+			// false is returned.
 			using(RegistryKey key = Registry.LocalMachine.OpenSubKey(strSubKey+"\\"+j.Key))
 			{
 				string sType =null;
 				string tType = null;
+				if(key == null)
+				{
+					return ret;
+				}
 				foreach(string sValue in key.GetValueNames())
 				{
 					if(sValue == "Source")
@@ -162,6 +166,7 @@ namespace DIHelper
 			{
 				key.SetValue("Source",j.Source);
 				key.SetValue("Target",j.Target);
+				key.Close();
 				ret = true;
 			}
 			else
@@ -238,6 +243,7 @@ namespace DIHelper
 							regkey.Dispose();
 					}
                 }
+				key.Close();
 			}
 			
 			else

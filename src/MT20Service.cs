@@ -34,8 +34,7 @@ namespace DIHelper
 				ServiceController mt2 = new ServiceController("DataIglooService");
                 if (mt2.Status == ServiceControllerStatus.Running)
                 {                   
-                    // Returning here skips Dispose on the controller when the service is running.
-                    return true;                    
+                    bRes = true;                    
                 }                
                 mt2.Dispose();
 			}
@@ -63,14 +62,20 @@ namespace DIHelper
 			string strMessage = string.Empty;
 			try
 			{
-				ServiceController mt2 = new ServiceController("DataIglooService");
-				mt2.Start();
-				double timeoutMilliseconds = 30000;
-				TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
-				// Throws System.ServiceProcess.TimeoutException after 30 seconds, which lands in
-				// the catch and shows the failure box.
-				mt2.WaitForStatus(ServiceControllerStatus.Running, timeout);
-                mt2.Dispose();
+				using (ServiceController mt2 = new ServiceController("DataIglooService"))
+				{
+					// Start throws for a service that already runs, so it is asked only of one
+					// that does not.
+					if (mt2.Status != ServiceControllerStatus.Running)
+					{
+						mt2.Start();
+					}
+					double timeoutMilliseconds = 30000;
+					TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
+					// Throws System.ServiceProcess.TimeoutException after 30 seconds, which lands in
+					// the catch and shows the failure box.
+					mt2.WaitForStatus(ServiceControllerStatus.Running, timeout);
+				}
 				// Rechecks through a new controller, since the status of mt2 is read only at
 				// WaitForStatus.
 				if (IsServiceStarted() == true)
@@ -118,14 +123,15 @@ namespace DIHelper
 			ErrorAndTraceHandler.LogTrace("Inside StopService()");
             try
             {
-                ServiceController mt2 = new ServiceController("DataIglooService");
-                // Stop throws when the service is already stopped, so this returns false in that
-                // case.
-                mt2.Stop();
-                double timeoutMilliseconds = 30000;
-                TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
-                mt2.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
-                mt2.Dispose();
+                using (ServiceController mt2 = new ServiceController("DataIglooService"))
+                {
+                    // Stop throws when the service is already stopped, so this returns false in
+                    // that case.
+                    mt2.Stop();
+                    double timeoutMilliseconds = 30000;
+                    TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
+                    mt2.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                }
                 bRes= true;
             }
             catch (Exception e)

@@ -157,7 +157,17 @@ namespace DIHelper
                 RemoveShare(srcPath);
 
                 //	Share the folder with new permissions.
-                CreateSharedFolderWithUserPermissions(securityDescriptor, sharedFolderName, destPath);
+                try
+                {
+                    CreateSharedFolderWithUserPermissions(securityDescriptor, sharedFolderName, destPath);
+                }
+                catch
+                {
+                    // The old share is already removed, so the source folder is shared again
+                    // before the failure is logged below.
+                    CreateSharedFolderWithUserPermissions(securityDescriptor, sharedFolderName, srcPath);
+                    throw;
+                }
 
             }
             catch (Exception exception)
@@ -362,8 +372,8 @@ namespace DIHelper
             sharingParameters["Access"] = securityDescriptor;
 
             System.Management.ManagementBaseObject returnValue = sharingObject.InvokeMethod("Create", sharingParameters, null);
-            // Any nonzero ReturnValue is treated as failure; the exception is caught and logged by
-            // SetSharePermissions, but the old share has already been removed at that point.
+            // Any nonzero ReturnValue is treated as failure; SetSharePermissions then shares the
+            // source folder again and logs the exception.
             if ((uint)returnValue.Properties["ReturnValue"].Value != 0)
             {
                 ErrorAndTraceHandler.LogTrace("CreateSharedFolderWithUserPermissions failed : " + returnValue.Properties["ReturnValue"].Value);

@@ -222,11 +222,13 @@ namespace DIHelper
 
             // Initialize WMI classes
             mgmtObjClass = new ManagementClass("Win32_Process");
+            ManagementObjectCollection colProcesses = null;
 
             try
             {
                 // Get all available process instances.
-                foreach (ManagementObject objProcess in mgmtObjClass.GetInstances())
+                colProcesses = mgmtObjClass.GetInstances();
+                foreach (ManagementObject objProcess in colProcesses)
                 {
                     // Get the process name
                     string processName = objProcess["Name"].ToString();
@@ -248,6 +250,7 @@ namespace DIHelper
                             bCurrentlyLoggedOn = true;
                         }
                     }
+                    objProcess.Dispose();
                 }
             }
             catch
@@ -256,6 +259,12 @@ namespace DIHelper
                 // the current-identity check below is skipped.
                 errMsg = String.Format(LocalResourceManager.Instance().GetString("IDS_77"));
                 return bCurrentlyLoggedOn;
+            }
+            finally
+            {
+                if (colProcesses != null)
+                    colProcesses.Dispose();
+                mgmtObjClass.Dispose();
             }
 
             string userName = domain + "\\" + user;

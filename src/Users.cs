@@ -78,6 +78,10 @@ namespace DIHelper
             StringBuilder lbBuffer,
             out IntPtr ptrSid);
 
+        // Win32 api call
+        [DllImport("kernel32.dll", SetLastError = true)]
+        static extern private IntPtr LocalFree(IntPtr hMem);
+
         /// Property that sets or Gets the profiles directory for the current user.
         public string DefaultProfilesDirectory
         {
@@ -110,7 +114,7 @@ namespace DIHelper
             // path is combined with it.
             string sDefaultUserPath = XMLConfig.GetDefaultUserPath();
             RegistryKey regKeyMain = Registry.LocalMachine;
-            // This opens read-only and is never disposed here. A null result, meaning the key is
+            // This opens read-only and is closed after the walk. A null result, meaning the key is
             // missing, makes the method return false.
             RegistryKey regProfileList = regKeyMain.OpenSubKey("Software\\Microsoft\\Windows NT\\CurrentVersion\\ProfileList");
 
@@ -126,7 +130,7 @@ namespace DIHelper
                         if (userKeyValue.Length > 10)
                         {
                             // This value is replaced by the out parameter, and the native SID it
-                            // receives is never released here.
+                            // receives is released with LocalFree once the account is looked up.
                             IntPtr ptrSID = new System.IntPtr();
                             StringBuilder sb = new StringBuilder(userKeyValue);
                             
@@ -160,6 +164,7 @@ namespace DIHelper
                                 Users.LookupAccountSid(null, ptrSID, sbName,
                                     ref cchName, sbRefDomainName, 
                                     ref cchRefDomainName, out sidType);
+                                Users.LocalFree(ptrSID);
 
                                 // Placeholders keep every listed SID addable, so a profile whose
                                 // account no longer resolves still appears in the list.
@@ -218,6 +223,7 @@ namespace DIHelper
                 // users with the same name in different domains stay adjacent.
                 if (users.Count > 0)
                     users.Sort();
+                regProfileList.Close();
             }
             else
                 bResult = false;
@@ -301,6 +307,33 @@ namespace DIHelper
                 bCurrentlyLoggedOn = true;
             }
 
+            // Users of other sessions, such as fast user switching or remote desktop, are found as
+            // the owners of the processes running in any session.
+            IntPtr pProcessInfo = IntPtr.Zero;
+            int iCount = 0;
+            if (!bCurrentlyLoggedOn && Users.WTSEnumerateProcesses(WTS_CURRENT_SERVER_HANDLE, 0, 1, ref pProcessInfo, ref iCount))
+            {
+                int iSize = Marshal.SizeOf(typeof(WTS_PROCESS_INFO));
+                for (int i = 0; i < iCount && !bCurrentlyLoggedOn; i++)
+                {
+                    WTS_PROCESS_INFO processInfo = (WTS_PROCESS_INFO)Marshal.PtrToStructure(
+                        new IntPtr(pProcessInfo.ToInt64() + i * iSize), typeof(WTS_PROCESS_INFO));
+                    int cchName = 256; int cchRefDomainName = 256;
+                    StringBuilder sbName = new StringBuilder(cchName);
+                    StringBuilder sbRefDomainName = new StringBuilder(cchRefDomainName);
+                    SID_NAME_USE sidType;
+                    if (processInfo.pUserSid != IntPtr.Zero &&
+                        Users.LookupAccountSid(null, processInfo.pUserSid, sbName, ref cchName,
+                            sbRefDomainName, ref cchRefDomainName, out sidType) &&
+                        sbRefDomainName.ToString() + "\\" + sbName.ToString() == target)
+                    {
+                        ErrorAndTraceHandler.LogTrace(target + " is logged on in session " + processInfo.SessionId);
+                        bCurrentlyLoggedOn = true;
+                    }
+                }
+                Users.WTSFreeMemory(pProcessInfo);
+            }
+
             return bCurrentlyLoggedOn;
         }
 
@@ -325,18 +358,19 @@ namespace DIHelper
         public string GetDefaultProfilesDirectory()
         {
             RegistryKey regKeyMain = Registry.LocalMachine;
-            RegistryKey regProfileList = regKeyMain.OpenSubKey("Software\\Microsoft\\Windows NT\\CurrentVersion\\ProfileList");
-
-            if (regProfileList != null)
+            using (RegistryKey regProfileList = regKeyMain.OpenSubKey("Software\\Microsoft\\Windows NT\\CurrentVersion\\ProfileList"))
             {
-                // Go through the values of the profile list key
-                foreach (string key in regProfileList.GetValueNames())
+                if (regProfileList != null)
                 {
-                    if (key == "ProfilesDirectory")
+                    // Go through the values of the profile list key
+                    foreach (string key in regProfileList.GetValueNames())
                     {
-                        // The value is returned as stored, which may hold unexpanded environment
-                        // variables such as %SystemDrive%.
-                        return regProfileList.GetValue(key).ToString();
+                        if (key == "ProfilesDirectory")
+                        {
+                            // The value is returned as stored, which may hold unexpanded environment
+                            // variables such as %SystemDrive%.
+                            return regProfileList.GetValue(key).ToString();
+                        }
                     }
                 }
             }
@@ -354,18 +388,19 @@ namespace DIHelper
         public string GetAllUsersProfileDirectory()
         {
             RegistryKey regKeyMain = Registry.LocalMachine;
-            RegistryKey regProfileList = regKeyMain.OpenSubKey("Software\\Microsoft\\Windows NT\\CurrentVersion\\ProfileList");
-
-            if (regProfileList != null)
+            using (RegistryKey regProfileList = regKeyMain.OpenSubKey("Software\\Microsoft\\Windows NT\\CurrentVersion\\ProfileList"))
             {
-                // Go through the values of the profile list key
-                foreach (string key in regProfileList.GetValueNames())
+                if (regProfileList != null)
                 {
-                    if (key == "AllUsersProfile")
+                    // Go through the values of the profile list key
+                    foreach (string key in regProfileList.GetValueNames())
                     {
-                        // As with ProfilesDirectory, the value may be unexpanded; it is often just
-                        // a folder name rather than a full path.
-                        return regProfileList.GetValue(key).ToString();
+                        if (key == "AllUsersProfile")
+                        {
+                            // As with ProfilesDirectory, the value may be unexpanded; it is often just
+                            // a folder name rather than a full path.
+                            return regProfileList.GetValue(key).ToString();
+                        }
                     }
                 }
             }

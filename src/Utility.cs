@@ -80,6 +80,10 @@ namespace DIHelper
 				{
 					return bOutput;
 				}
+				finally
+				{
+					reg1.Close();
+				}
 			}
 			return bOutput;
 		}
@@ -282,6 +286,10 @@ namespace DIHelper
 					ErrorAndTraceHandler.LogTrace("GetFolderLocationFromRegistry(). Failed to get value for key " + KeyName);
 					return sOutput;
 				}
+				finally
+				{
+					reg1.Close();
+				}
 			}
 			// A value with no backslash is treated as relative and combined with the default
 			// profiles directory, e.g. "Data" becomes that directory plus "\Data".
@@ -323,6 +331,10 @@ namespace DIHelper
 				ErrorAndTraceHandler.LogTrace("An Exception occured while stopping Obvilix Core Service. Exception : " + ex.Message);
 				bOutput = false;
 			}
+			finally
+			{
+				ServiceControllerObj.Dispose();
+			}
 			return bOutput;
 		} // End of StopService.
 
@@ -348,6 +360,10 @@ namespace DIHelper
 			{
 				ErrorAndTraceHandler.LogTrace("An Exception occured while starting Obvilix Core Service. Exception : " + ex.Message);
 				bOutput = false;
+			}
+			finally
+			{
+				ServiceControllerObj.Dispose();
 			}
 			return bOutput;
 		} // End of StartService.

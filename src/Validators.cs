@@ -727,9 +727,11 @@ namespace DIHelper
             }
             else
             {
-                WindowsIdentity currentUser = WindowsIdentity.GetCurrent();
-                WindowsPrincipal currentPrincipal = new WindowsPrincipal(currentUser);
-                bCurrentUserOrGroup = currentPrincipal.IsInRole(sAccessRuleValue);
+                using (WindowsIdentity currentUser = WindowsIdentity.GetCurrent())
+                {
+                    WindowsPrincipal currentPrincipal = new WindowsPrincipal(currentUser);
+                    bCurrentUserOrGroup = currentPrincipal.IsInRole(sAccessRuleValue);
+                }
             }
             return bCurrentUserOrGroup;
         }
@@ -983,6 +985,7 @@ namespace DIHelper
                 if (isInValid = !IsPathLengthValid(path, out sErrorMessage)) { return isInValid; }
                 if (isInValid = !IsNotUNCPath(path, out sErrorMessage)) { return isInValid; }
                 if (isInValid = !IsDriveFormatNTFS(path, out sErrorMessage)) { return isInValid; }
+                if (isInValid = !IsDriveReady(path, out sErrorMessage)) { return isInValid; }
                 if (isInValid = !IsDriveTypeFixedOrRemovable(path, out sErrorMessage)) { return isInValid; }
             }
 

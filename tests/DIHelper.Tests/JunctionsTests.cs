@@ -47,6 +47,9 @@ namespace DIHelper.Tests
                 Assert.Equal(2, videos.Key);
                 Assert.Equal(@"C:\Users\bob\Videos", videos.Source);
                 Assert.Equal(@"D:\Moved\Videos", videos.Target);
+
+                Registry.LocalMachine.DeleteSubKey(JunctionsKey + @"\2");
+                Assert.False(reloaded.RemoveJunction(videos));
             }
             finally
             {

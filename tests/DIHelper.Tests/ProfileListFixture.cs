@@ -28,9 +28,9 @@ namespace DIHelper.Tests
         /// </summary>
         public static void WithValues(Dictionary<string, string> values, string[] subKeys, Action test)
         {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ProfileListPath, true))
+            try
             {
-                try
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ProfileListPath, true))
                 {
                     foreach (KeyValuePair<string, string> value in values)
                     {
@@ -40,9 +40,12 @@ namespace DIHelper.Tests
                     {
                         key.CreateSubKey(subKey).Dispose();
                     }
-                    test();
                 }
-                finally
+                test();
+            }
+            finally
+            {
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ProfileListPath, true))
                 {
                     foreach (string name in values.Keys)
                     {
