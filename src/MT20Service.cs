@@ -173,7 +173,7 @@ namespace DIHelper
 				// ChangeStartMode returns a uint status code where 0 means success; other codes
 				// are logged with the start-failure text.
 				UInt32 result = (UInt32)(managementObject.InvokeMethod("ChangeStartMode", param));
-				bRes = (result == 0)?true:false; //Success
+				bRes = (result == 0); //Success
 				
 				if (bRes == false)
 				{

@@ -505,13 +505,11 @@ namespace DIHelper
 			bool bOutput = false;
 			try
 			{
-				_ = System.Security.Principal.WindowsIdentity.GetCurrent();
 				// The policy must be set before reading Thread.CurrentPrincipal. Without it the
 				// principal is not a WindowsPrincipal and the cast fails, which ends in false. The
 				// policy applies to the whole AppDomain.
 				System.AppDomain.CurrentDomain.SetPrincipalPolicy(PrincipalPolicy.WindowsPrincipal);
 				WindowsPrincipal currentPrincipal = (WindowsPrincipal)System.Threading.Thread.CurrentPrincipal;
-				_ = (WindowsIdentity)currentPrincipal.Identity;
 				bOutput = currentPrincipal.IsInRole(WindowsBuiltInRole.Administrator);
 			}
 			catch

@@ -347,7 +347,6 @@ namespace DIHelper
         {
             sErrorMessage = "";
             bool isValid = Directory.Exists(path);
-            isValid = Directory.Exists(path);
             if (!isValid)
             {
                 sErrorMessage = String.Format(LocalResourceManager.Instance().GetString("IDS_27"), path, Environment.NewLine);
@@ -845,7 +844,6 @@ namespace DIHelper
             ErrorAndTraceHandler.LogTrace("Adjusted Source Size = " + ulSourceSize.ToString() + " KB");
 
 
-            string targetDrive = Path.GetPathRoot(target);
             DriveInfo driveInfo = new DriveInfo(Path.GetPathRoot(target));
 
             ulong ulTargetAvailableSpace = (ulong)driveInfo.AvailableFreeSpace / 1024;

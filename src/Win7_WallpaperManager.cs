@@ -17,7 +17,7 @@ namespace DIHelper
 {
     public class Win7_WallpaperManager
     {
-        public const uint HKEY_USERS = (uint)0x80000003;
+        public const uint HKEY_USERS = 0x80000003;
 
         /// <summary>
         /// Load the selected hive into the registry.
