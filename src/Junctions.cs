@@ -114,8 +114,8 @@ namespace DIHelper
 			// false is returned.
 			using(RegistryKey key = Registry.LocalMachine.OpenSubKey(strSubKey+"\\"+j.Key))
 			{
-				string sType =null;
-				string tType = null;
+				string sSource =null;
+				string sTarget = null;
 				if(key == null)
 				{
 					return ret;
@@ -124,16 +124,16 @@ namespace DIHelper
 				{
 					if(sValue == "Source")
 					{
-						sType = key.GetValue(sValue).ToString();
+						sSource = key.GetValue(sValue).ToString();
 					}
 					if(sValue == "Target")
 					{
-						tType = key.GetValue(sValue).ToString();
+						sTarget = key.GetValue(sValue).ToString();
 					}
 				}
 				// Deletes only when the stored paths still equal the given ones, so another
 				// junction written under the same key is kept.
-				if(sType == j.Source && tType == j.Target)
+				if(sSource == j.Source && sTarget == j.Target)
 				{
 					ErrorAndTraceHandler.LogTrace("Removing Junction with Key = " + j.Key);	
 					Registry.LocalMachine.DeleteSubKey(strSubKey+ "\\" + j.Key);
@@ -216,24 +216,24 @@ namespace DIHelper
 					RegistryKey regkey = key.OpenSubKey(keyInKey);
 					try
 					{
-						string sType =null;
-						string tType = null;
+						string sSource =null;
+						string sTarget = null;
 						foreach(string sValue in regkey.GetValueNames())
 						{
 							if(sValue == "Source")
 							{
-								sType = regkey.GetValue(sValue).ToString();
+								sSource = regkey.GetValue(sValue).ToString();
 							}
 							if(sValue == "Target")
 							{
-								tType = regkey.GetValue(sValue).ToString();
+								sTarget = regkey.GetValue(sValue).ToString();
 							}
 						}
 						// Subkeys lacking either value are skipped.
-						if(sType != null && tType != null)
+						if(sSource != null && sTarget != null)
 						{
 							ErrorAndTraceHandler.LogTrace("Adding Junction with Key = " + k);
-							Junction j = new Junction(k,sType,tType);			
+							Junction j = new Junction(k,sSource,sTarget);			
 							junctions.Add(j);
 						}
 					}

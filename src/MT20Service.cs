@@ -31,12 +31,12 @@ namespace DIHelper
 			ErrorAndTraceHandler.LogTrace("Inside IsServiceStarted()");
 			try
 			{
-				ServiceController mt2 = new ServiceController("DataIglooService");
-                if (mt2.Status == ServiceControllerStatus.Running)
+				ServiceController serviceController = new ServiceController("DataIglooService");
+                if (serviceController.Status == ServiceControllerStatus.Running)
                 {                   
                     bRes = true;                    
                 }                
-                mt2.Dispose();
+                serviceController.Dispose();
 			}
 			catch (Exception e)
 			{
@@ -62,21 +62,21 @@ namespace DIHelper
 			string strMessage = string.Empty;
 			try
 			{
-				using (ServiceController mt2 = new ServiceController("DataIglooService"))
+				using (ServiceController serviceController = new ServiceController("DataIglooService"))
 				{
 					// Start throws for a service that already runs, so it is asked only of one
 					// that does not.
-					if (mt2.Status != ServiceControllerStatus.Running)
+					if (serviceController.Status != ServiceControllerStatus.Running)
 					{
-						mt2.Start();
+						serviceController.Start();
 					}
 					double timeoutMilliseconds = 30000;
 					TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
 					// Throws System.ServiceProcess.TimeoutException after 30 seconds, which lands in
 					// the catch and shows the failure box.
-					mt2.WaitForStatus(ServiceControllerStatus.Running, timeout);
+					serviceController.WaitForStatus(ServiceControllerStatus.Running, timeout);
 				}
-				// Rechecks through a new controller, since the status of mt2 is read only at
+				// Rechecks through a new controller, since the status of serviceController is read only at
 				// WaitForStatus.
 				if (IsServiceStarted() == true)
 				{
@@ -123,14 +123,14 @@ namespace DIHelper
 			ErrorAndTraceHandler.LogTrace("Inside StopService()");
             try
             {
-                using (ServiceController mt2 = new ServiceController("DataIglooService"))
+                using (ServiceController serviceController = new ServiceController("DataIglooService"))
                 {
                     // Stop throws when the service is already stopped, so this returns false in
                     // that case.
-                    mt2.Stop();
+                    serviceController.Stop();
                     double timeoutMilliseconds = 30000;
                     TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
-                    mt2.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                    serviceController.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
                 }
                 bRes= true;
             }

@@ -54,26 +54,26 @@ namespace DIHelper
 		public static bool SetFolderLocationInRegistry(string KeyName, string KeyValue)
 		{
 			bool bOutput = false;
-			RegistryKey reg1 = null;
+			RegistryKey regProfileList = null;
 			string sTrace = String.Format("Setting Key {0} with Key Value {1}", KeyName, KeyValue);
 			ErrorAndTraceHandler.LogTrace(sTrace);
 			try
 			{
 				// A null key means the ProfileList key is missing; the method then returns false
 				// without writing.
-				reg1 = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\ProfileList", true);
+				regProfileList = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\ProfileList", true);
 			}
 			catch
 			{
 				return bOutput;
 			}
-			if (reg1 != null)
+			if (regProfileList != null)
 			{
 				try
 				{
 					// The value is always stored as REG_SZ, so environment variables in it are not
 					// expanded by readers that do not expand them themselves.
-					reg1.SetValue(KeyName, KeyValue, RegistryValueKind.String);
+					regProfileList.SetValue(KeyName, KeyValue, RegistryValueKind.String);
 					bOutput = true;
 				}
 				catch
@@ -82,7 +82,7 @@ namespace DIHelper
 				}
 				finally
 				{
-					reg1.Close();
+					regProfileList.Close();
 				}
 			}
 			return bOutput;
@@ -254,27 +254,27 @@ namespace DIHelper
 			Users userObj = new Users();
 			string systemDrive = userObj.GetDefaultProfilesDirectory(); // HKLM location doesn't matter when all we need is the drive
 			string sOutput = string.Empty;
-			RegistryKey reg1 = null;
+			RegistryKey regProfileList = null;
 			string sTrace = String.Format("Getting Key {0}", KeyName);
 			ErrorAndTraceHandler.LogTrace(sTrace);
 			try
 			{
 				// The key is opened writable, which needs admin rights. A SecurityException lands
 				// in the catch and returns an empty string.
-				reg1 = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\ProfileList", true);
+				regProfileList = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\ProfileList", true);
 			}
 			catch
 			{
 				ErrorAndTraceHandler.LogTrace("GetFolderLocationFromRegistry(). Failed to open key " + KeyName);
 				return sOutput;
 			}
-			if (reg1 != null)
+			if (regProfileList != null)
 			{
 				try
 				{
 					// A value that is not set throws here and lands in the catch, and a missing key
 					// leaves the empty string.
-					sOutput = reg1.GetValue(KeyName).ToString();
+					sOutput = regProfileList.GetValue(KeyName).ToString();
 					if (!string.IsNullOrEmpty(sOutput))
 					{
 						// Check if it contains any environment variables
@@ -288,7 +288,7 @@ namespace DIHelper
 				}
 				finally
 				{
-					reg1.Close();
+					regProfileList.Close();
 				}
 			}
 			// A value with no backslash is treated as relative and combined with the default

@@ -275,8 +275,8 @@ namespace DIHelper
         {
             bool isValid = true;
             sErrorMessage = "";
-            Dictionary<string, DrivesManager.NetResource> networDriveMappings = DrivesManager.WNetResource();
-            foreach (string networkDriveMapping in networDriveMappings.Keys)
+            Dictionary<string, DrivesManager.NetResource> networkDriveMappings = DrivesManager.WNetResource();
+            foreach (string networkDriveMapping in networkDriveMappings.Keys)
             {
                 if (networkDriveMapping.Equals(path, StringComparison.CurrentCultureIgnoreCase))
                 {
@@ -387,33 +387,32 @@ namespace DIHelper
             sErrorMessage = "";
             // Paths beginning with two backslashes are treated as network paths directly.
             // Otherwise the path root is compared with the mapped network drive names.
-            bool isValid = path.StartsWith(@"\\");
-            if (!isValid)
+            bool isNetworkPath = path.StartsWith(@"\\");
+            if (!isNetworkPath)
             {
-                Dictionary<string, DrivesManager.NetResource> networDriveMappings = DrivesManager.WNetResource();
+                Dictionary<string, DrivesManager.NetResource> networkDriveMappings = DrivesManager.WNetResource();
                 DirectoryInfo dirInfo = new DirectoryInfo(path);
                 DirectoryInfo dirRootInfo = dirInfo.Root;
                 if (dirRootInfo != null)
                 {
-                    foreach (string networkDriveMapping in networDriveMappings.Keys)
+                    foreach (string networkDriveMapping in networkDriveMappings.Keys)
                     {
                         if (networkDriveMapping.Equals(dirRootInfo.FullName, StringComparison.CurrentCultureIgnoreCase))
                         {
                             sErrorMessage = String.Format(LocalResourceManager.Instance().GetString("IDS_29"), path, Environment.NewLine);
-                            isValid = true;
+                            isNetworkPath = true;
                             break;
                         }
                     }
                 }
             }
 
-            // The flag here means a network path was found, so the method returns its inverse.
-            if (isValid)
+            if (isNetworkPath)
             {
                 sErrorMessage = String.Format(LocalResourceManager.Instance().GetString("IDS_29"), path, Environment.NewLine);
                 ErrorAndTraceHandler.LogError(path + " - " + sErrorMessage);
             }
-            return !isValid;
+            return !isNetworkPath;
 
         }
 
@@ -540,7 +539,7 @@ namespace DIHelper
             string systemDir = Environment.GetFolderPath(Environment.SpecialFolder.System);
             // The parent of the system folder, for example C:\Windows, is rejected only as an
             // exact match.
-            string windows64Dir = Directory.GetParent(systemDir).FullName;
+            string windowsDir = Directory.GetParent(systemDir).FullName;
             string programFiles64Dir = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
             string programFilesx86Dir = ProgramFilesx86();
 
@@ -552,18 +551,17 @@ namespace DIHelper
             // A drive root has no parent and is never classed as a system folder here.
             if (dirInfo.Parent != null)
             {
-                // This holds the full path of the folder itself, lowercased, not its parent.
-                // Matching is therefore case-insensitive, but no trailing backslash is trimmed.
-                string parentDir = dirInfo.FullName.ToLower();
+                // Lowercased, so matching is case-insensitive, but no trailing backslash is trimmed.
+                string pathDir = dirInfo.FullName.ToLower();
 
                 //Check if the path = C:\Windows
                 //Check if the path is inside the system directory
                 //Check if the path = C:\Program Files
                 //Check if the path = C:\Program Files (x86)
-                if (parentDir.StartsWith(systemDir.ToLower())
-                    || Object.Equals(parentDir, windows64Dir.ToLower())
-                    || Object.Equals(parentDir, programFiles64Dir.ToLower())
-                    || Object.Equals(parentDir, programFilesx86Dir.ToLower()))
+                if (pathDir.StartsWith(systemDir.ToLower())
+                    || Object.Equals(pathDir, windowsDir.ToLower())
+                    || Object.Equals(pathDir, programFiles64Dir.ToLower())
+                    || Object.Equals(pathDir, programFilesx86Dir.ToLower()))
                 {
                     isSystemDir = true;
                 }
@@ -688,9 +686,9 @@ namespace DIHelper
                 AuthorizationRuleCollection acl = security.GetAccessRules(true, true, typeof(NTAccount));
                 foreach (FileSystemAccessRule rule in acl)
                 {
-                    bool bTruste = (rule.AccessControlType == AccessControlType.Deny)
+                    bool bDeniesCurrentUser = (rule.AccessControlType == AccessControlType.Deny)
                          && Validators.IsCurrentUserOrGroupConsiderable(rule);
-                    if (bTruste)
+                    if (bDeniesCurrentUser)
                     {
                         ErrorAndTraceHandler.LogTrace(rule.IdentityReference.Value + ": "
                              + rule.AccessControlType + " : " + rule.FileSystemRights

@@ -58,19 +58,19 @@ namespace DIHelper
             // loaded.
             string hiveName = user.Name + "_NTUSER";
 
-            Privilege p1 = null;
-            Privilege p2 = null;
-            Microsoft.Win32.RegistryKey rk = null;
-            Microsoft.Win32.RegistryKey rk3 = null;
+            Privilege restorePrivilege = null;
+            Privilege backupPrivilege = null;
+            Microsoft.Win32.RegistryKey hiveKey = null;
+            Microsoft.Win32.RegistryKey desktopKey = null;
             bool loaded = false;
             try
             {
                 //Load required priviledges
-                p1 = new Privilege("SeRestorePrivilege");
-                p1.Enable();
+                restorePrivilege = new Privilege("SeRestorePrivilege");
+                restorePrivilege.Enable();
 
-                p2 = new Privilege("SeBackupPrivilege");
-                p2.Enable();
+                backupPrivilege = new Privilege("SeBackupPrivilege");
+                backupPrivilege.Enable();
 
                 ErrorAndTraceHandler.LogTrace(string.Format("Before RegLoadKey. Name: {0}, Path: {1}", hiveName, userRegistryFile));
                 // A nonzero result is a Win32 error code, and nothing has been mounted.
@@ -91,22 +91,22 @@ namespace DIHelper
                 if (Environment.UserName != user.Name)
                 {
                     //Get Wallpaper path from registry
-                    rk = Microsoft.Win32.Registry.Users.OpenSubKey(hiveName, RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.FullControl);
-                    if (rk == null)
+                    hiveKey = Microsoft.Win32.Registry.Users.OpenSubKey(hiveName, RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.FullControl);
+                    if (hiveKey == null)
                     {
                         ErrorAndTraceHandler.LogTrace("Failed to open subkey " + hiveName);
                         return false;
                     }
 
-                    rk3 = rk.OpenSubKey(@"Control Panel\Desktop", RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.FullControl);
+                    desktopKey = hiveKey.OpenSubKey(@"Control Panel\Desktop", RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.FullControl);
 
-                    if (rk3 == null)
+                    if (desktopKey == null)
                     {
                         ErrorAndTraceHandler.LogTrace(string.Format("Failed to open subkey {0}\\Control Panel\\Desktop", hiveName));
                         return false;
                     }
 
-                    wallpaperPath = rk3.GetValue("WallPaper") as string;
+                    wallpaperPath = desktopKey.GetValue("WallPaper") as string;
                     ErrorAndTraceHandler.LogTrace("Current Wallpaper path : " + wallpaperPath);
                     if (!String.IsNullOrEmpty(wallpaperPath))
                     {
@@ -129,7 +129,7 @@ namespace DIHelper
                         ErrorAndTraceHandler.LogTrace("FormMain::Wallpaper path after updation " + wallpaperPath);
 
                         //Update new wallpaper path
-                        rk3.SetValue("WallPaper", wallpaperPath);
+                        desktopKey.SetValue("WallPaper", wallpaperPath);
                         // Set even when the path had no match, because the lowercased value is
                         // still written.
                         isWallpaperChanged = true;
@@ -137,10 +137,10 @@ namespace DIHelper
 
                     // Keys opened inside the hive are closed before RegUnLoadKey runs in the
                     // finally block.
-                    rk3.Close();
-                    rk3 = null;
-                    rk.Close();
-                    rk = null;
+                    desktopKey.Close();
+                    desktopKey = null;
+                    hiveKey.Close();
+                    hiveKey = null;
                 }
             }
             catch (Exception exp)
@@ -155,15 +155,15 @@ namespace DIHelper
                 {
                     if (loaded)
                     {
-                        if (rk != null)
+                        if (hiveKey != null)
                         {
-                            rk.Close();
-                            rk = null;
+                            hiveKey.Close();
+                            hiveKey = null;
                         }
-                        if (rk3 != null)
+                        if (desktopKey != null)
                         {
-                            rk3.Close();
-                            rk3 = null;
+                            desktopKey.Close();
+                            desktopKey = null;
                         }
                         ErrorAndTraceHandler.LogTrace("Before RegUnloadKey. Name: " + hiveName);
                         // The unload result is only logged, never checked.
@@ -179,15 +179,15 @@ namespace DIHelper
                 {
                     // Sits in an inner finally so the privileges are reverted even if closing keys
                     // or unloading throws.
-                    if (p1 != null)
+                    if (restorePrivilege != null)
                     {
-                        p1.Revert();
-                        p1 = null;
+                        restorePrivilege.Revert();
+                        restorePrivilege = null;
                     }
-                    if (p2 != null)
+                    if (backupPrivilege != null)
                     {
-                        p2.Revert();
-                        p2 = null;
+                        backupPrivilege.Revert();
+                        backupPrivilege = null;
                     }
                 }
             }
