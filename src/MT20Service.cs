@@ -31,12 +31,13 @@ namespace DIHelper
 			ErrorAndTraceHandler.LogTrace("Inside IsServiceStarted()");
 			try
 			{
-				ServiceController serviceController = new ServiceController("DataIglooService");
-                if (serviceController.Status == ServiceControllerStatus.Running)
-                {                   
-                    bRes = true;                    
-                }                
-                serviceController.Dispose();
+				using (ServiceController serviceController = new ServiceController("DataIglooService"))
+				{
+					if (serviceController.Status == ServiceControllerStatus.Running)
+					{
+						bRes = true;
+					}
+				}
 			}
 			catch (Exception e)
 			{
