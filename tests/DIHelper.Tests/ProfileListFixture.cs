@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using Microsoft.Win32;
 using Xunit;
 
+// Mono's test host can crash when xUnit starts the collections side by side, so they run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DIHelper.Tests
 {
     /// <summary>
